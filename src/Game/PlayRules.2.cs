@@ -670,7 +670,7 @@ namespace Game
 
         public bool IsPVPLockedByRules ()
         {
-            if (!IsTutorialCompleted()) {
+            if (!IsTutorialComplete()) {
                 return true;
             }
             return false;

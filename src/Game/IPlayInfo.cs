@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Game
+{
+	public interface IPlayInfo
+	{
+		List<ItemRef> GetInventory();
+	}
+}
