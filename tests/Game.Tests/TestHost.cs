@@ -40,6 +40,8 @@ public static class TestHost
 	{
 		NewDataPath();
 		Env.playTime = null;
+		if (Env.kontagent == null)
+			Env.kontagent = new Analytics.Kontagent();
 		var play = new Play();
 		play.AssignReference(Resource("reference.xml"));
 		play.AssignReferenceOverride(Resource("reference_override.xml"));
