@@ -90,13 +90,14 @@ namespace Game
         }
 
         /// <summary>
-        /// Takes the box out of the inventory and puts one of its items in; gives that item.
+        /// Takes the box out of the inventory and grants one of its items as a reward; gives that
+        /// item.
         /// </summary>
         public ItemRef OpenMysteryBox(MysteryBoxRef box)
         {
             playState.inventory.Remove(box);
             ItemRef item = box.items[UnityEngine.Random.Range(0, box.items.Count)];
-            PutItemToInventory(item);
+            AcquireReward(item, item is VehicleRef ? ItemCategory.vehicle : ItemCategory.upgrade, 1, DateTimeUtcNow());
             return item;
         }
 

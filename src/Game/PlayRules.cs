@@ -140,12 +140,12 @@ namespace Game
             switch (currency)
             {
                 case CurrencyType.HC:
-                    // This overload adds currencyAmmount rather than subtracting it. Its one shown
-                    // caller is HandlePurchase, and it sends no analytics.
-                    playState.hardCurrencyOwned = Mathf.Clamp(playState.hardCurrencyOwned + currencyAmmount, 0, int.MaxValue);
+                    // This overload's one shown caller is HandlePurchase, and it sends no
+                    // analytics.
+                    playState.hardCurrencyOwned = Mathf.Clamp(playState.hardCurrencyOwned - currencyAmmount, 0, int.MaxValue);
                     break;
                 case CurrencyType.SC:
-                    playState.softCurrencyOwned = Mathf.Clamp(playState.softCurrencyOwned + currencyAmmount, 0, int.MaxValue);
+                    playState.softCurrencyOwned = Mathf.Clamp(playState.softCurrencyOwned - currencyAmmount, 0, int.MaxValue);
                     break;
             }
         }
