@@ -4,12 +4,8 @@ using Game;
 using Services;
 using Xunit;
 
-public class ShopRulesTests
+public class ShopRulesTests : PlayTests
 {
-	private Play play = TestHost.NewPlay();
-	private PlayRules rules { get { return play.info; } }
-	private PlayState state { get { return play.info.GetPlayState(); } }
-	private T R<T>(string id) where T : class { return play.reference.Get<T>(id); }
 
 	[Fact]
 	public void NewGameStartsWithTheStarterBikeAndTheDefaults()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using Game;
 using Services;
 using UnityEngine;
 using Xunit;
@@ -89,4 +90,15 @@ public static class TestHost
 	{
 		lock (log) return log.Exists(l => l.Contains(text));
 	}
+}
+
+/// <summary>
+/// A new game through Play on the shipped data, for the rules' tests.
+/// </summary>
+public abstract class PlayTests
+{
+	protected Play play = TestHost.NewPlay();
+	protected PlayRules rules { get { return play.info; } }
+	protected PlayState state { get { return play.info.GetPlayState(); } }
+	protected T R<T>(string id) where T : class { return play.reference.Get<T>(id); }
 }
