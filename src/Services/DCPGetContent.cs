@@ -159,7 +159,7 @@ namespace Services
 			LoggerSingleton<GlobalLogger>.Info("DLC: CLIENT VERSION IS DEPRECATED");
 			resolver.StopPipeline();
 
-			LangUtils.InvokeEvent(this.onVerObsolete); this.Finish();
+			LangUtils.InvokeEvent(this.onVerDeprecated); this.Finish();
 		}
 
         private void Handle_DLCFail(Exception error)

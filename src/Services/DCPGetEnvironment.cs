@@ -202,7 +202,7 @@ namespace Services
 
 			resolver.StopPipeline();
 
-			LangUtils.InvokeEvent(this.onVerObsolete); this.Finish();
+			LangUtils.InvokeEvent(this.onVerDeprecated); this.Finish();
 		}
 
 		private void Handle_DLCFail(Exception error)
