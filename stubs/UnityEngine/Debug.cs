@@ -19,10 +19,6 @@ namespace UnityEngine
 			Write(message, LogType.Log, "");
 		}
 
-		public static void LogWarning(object message)
-		{
-			Write(message, LogType.Warning, "WARNING: ");
-		}
 
 		public static void LogError(object message)
 		{

@@ -24,8 +24,6 @@ namespace UnityEngine
 
 		public static float deltaTime { get; private set; }
 
-		public static int frameCount { get; private set; }
-
 		// Called by PlayerLoop.RunFrame at the start of each frame.
 		internal static void BeginFrame()
 		{
@@ -34,7 +32,6 @@ namespace UnityEngine
 			lastFrameSeconds = now;
 			deltaTime = (float)delta;
 			gameTime += delta;
-			frameCount++;
 		}
 
 		// After a pause the next delta counts from now, so the paused span is left out.
@@ -46,13 +43,6 @@ namespace UnityEngine
 			}
 		}
 
-		internal static void Reset()
-		{
-			gameTime = 0;
-			lastFrameSeconds = -1;
-			deltaTime = 0f;
-			frameCount = 0;
-		}
 	}
 
 	public static class Screen
@@ -139,12 +129,5 @@ namespace UnityEngine
 			logMessageReceived?.Invoke(condition, stackTrace, type);
 		}
 
-		// Used by PlayerLoop.Reset; the network is restored silently.
-		internal static void Reset()
-		{
-			isQuitting = false;
-			openedURLs.Clear();
-			reachability = NetworkReachability.ReachableViaLocalAreaNetwork;
-		}
 	}
 }

@@ -59,21 +59,12 @@ namespace UnityEngine
 			return a < b ? a : b;
 		}
 
-		public static float Max(float a, float b)
-		{
-			return a > b ? a : b;
-		}
 
-		public static float Lerp(float a, float b, float t)
-		{
-			return a + (b - a) * Clamp01(t);
-		}
 	}
 
 	public static class Random
 	{
 		static readonly System.Random generator = new System.Random();
-		static readonly object gate = new object();
 
 		// max is exclusive.
 		public static int Range(int min, int max)
@@ -82,21 +73,8 @@ namespace UnityEngine
 			{
 				return min;
 			}
-			lock (gate)
-			{
-				return generator.Next(min, max);
-			}
+			return generator.Next(min, max);
 		}
 
-		// Both ends are inclusive.
-		public static float Range(float min, float max)
-		{
-			double t;
-			lock (gate)
-			{
-				t = generator.Next() / (double)(int.MaxValue - 1);
-			}
-			return (float)(min + (max - min) * t);
-		}
 	}
 }

@@ -15,13 +15,14 @@ namespace UnityEngine
 			public MethodInfo onApplicationPause;
 		}
 
-		static readonly object gate = new object();
 		static readonly List<MonoBehaviour> live = new List<MonoBehaviour>();
-		static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>(ReferenceEqualityComparer.Instance);
+		static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
 		static readonly Dictionary<Type, Messages> messagesByType = new Dictionary<Type, Messages>();
 
 		public static bool isPaused { get; private set; }
 
+		// Every new behaviour's Start runs once before any Update of the frame; one created during
+		// the frame starts in the next, and one destroyed during it is skipped.
 		public static void RunFrame()
 		{
 			if (isPaused)
@@ -29,26 +30,17 @@ namespace UnityEngine
 				return;
 			}
 			Time.BeginFrame();
-			MonoBehaviour[] snapshot = Snapshot();
+			MonoBehaviour[] snapshot = live.ToArray();
 			foreach (MonoBehaviour behaviour in snapshot)
 			{
-				if (!IsLive(behaviour))
-				{
-					continue;
-				}
-				bool first;
-				lock (gate)
-				{
-					first = started.Add(behaviour);
-				}
-				if (first)
+				if (live.Contains(behaviour) && started.Add(behaviour))
 				{
 					Call(behaviour, MessagesOf(behaviour.GetType()).start, null);
 				}
 			}
 			foreach (MonoBehaviour behaviour in snapshot)
 			{
-				if (IsLive(behaviour))
+				if (live.Contains(behaviour))
 				{
 					Call(behaviour, MessagesOf(behaviour.GetType()).update, null);
 				}
@@ -57,70 +49,27 @@ namespace UnityEngine
 
 		public static void SetPaused(bool pause)
 		{
-			bool resuming = isPaused && !pause;
-			isPaused = pause;
-			if (resuming)
+			if (isPaused && !pause)
 			{
 				Time.Resume();
 			}
+			isPaused = pause;
 			object[] arguments = { pause };
-			foreach (MonoBehaviour behaviour in Snapshot())
+			foreach (MonoBehaviour behaviour in live.ToArray())
 			{
-				if (IsLive(behaviour))
-				{
-					Call(behaviour, MessagesOf(behaviour.GetType()).onApplicationPause, arguments);
-				}
+				Call(behaviour, MessagesOf(behaviour.GetType()).onApplicationPause, arguments);
 			}
-		}
-
-		// For tests: forgets every behaviour and puts the loop, Time and Application back to their start state.
-		public static void Reset()
-		{
-			lock (gate)
-			{
-				live.Clear();
-				started.Clear();
-			}
-			isPaused = false;
-			Time.Reset();
-			Application.Reset();
 		}
 
 		internal static void Register(MonoBehaviour behaviour)
 		{
-			lock (gate)
-			{
-				live.Add(behaviour);
-			}
+			live.Add(behaviour);
 		}
 
 		internal static void Unregister(MonoBehaviour behaviour)
 		{
-			lock (gate)
-			{
-				int index = live.FindIndex(b => ReferenceEquals(b, behaviour));
-				if (index >= 0)
-				{
-					live.RemoveAt(index);
-				}
-				started.Remove(behaviour);
-			}
-		}
-
-		static MonoBehaviour[] Snapshot()
-		{
-			lock (gate)
-			{
-				return live.ToArray();
-			}
-		}
-
-		static bool IsLive(MonoBehaviour behaviour)
-		{
-			lock (gate)
-			{
-				return live.Exists(b => ReferenceEquals(b, behaviour));
-			}
+			live.Remove(behaviour);
+			started.Remove(behaviour);
 		}
 
 		static void Call(MonoBehaviour behaviour, MethodInfo method, object[] arguments)
@@ -142,20 +91,18 @@ namespace UnityEngine
 
 		static Messages MessagesOf(Type type)
 		{
-			lock (gate)
+			Messages messages;
+			if (!messagesByType.TryGetValue(type, out messages))
 			{
-				if (!messagesByType.TryGetValue(type, out Messages messages))
+				messages = new Messages
 				{
-					messages = new Messages
-					{
-						start = Find(type, "Start", Type.EmptyTypes),
-						update = Find(type, "Update", Type.EmptyTypes),
-						onApplicationPause = Find(type, "OnApplicationPause", new[] { typeof(bool) })
-					};
-					messagesByType[type] = messages;
-				}
-				return messages;
+					start = Find(type, "Start", Type.EmptyTypes),
+					update = Find(type, "Update", Type.EmptyTypes),
+					onApplicationPause = Find(type, "OnApplicationPause", new[] { typeof(bool) })
+				};
+				messagesByType[type] = messages;
 			}
+			return messages;
 		}
 
 		// Walks up the hierarchy so private methods of base classes are found too, as Unity does.
@@ -165,7 +112,7 @@ namespace UnityEngine
 			for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
 			{
 				MethodInfo method = t.GetMethod(name, flags, null, parameters, null);
-				if (method != null && !method.IsGenericMethodDefinition)
+				if (method != null)
 				{
 					return method;
 				}
