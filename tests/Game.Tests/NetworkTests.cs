@@ -209,6 +209,7 @@ public class NetworkTests
 		box = Run(new DCPUpdate());
 		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
 		Assert.Contains("Error code: 20300", box.text);
+		Assert.True(TestHost.RunUntil(() => TestHost.Logged("GlobalLogger.Disconnection: SR GLUON: SUCCESSED")));
 	}
 
 	[Fact]
