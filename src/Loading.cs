@@ -55,8 +55,6 @@ public class Loading : MonoBehaviour
 		var settings = Zenmetor.JSON.JSONCodec.Decode<LoadingSettings>(((TextAsset)Resources.Load(settingsResource)).text);
 		Env.ids = settings.ids;
 		Env.flags = new FlagsWrapper<EnvFlags>(settings.flags);
-		Env.canAvoidMaintenance = null;
-		Env.pvpLockedByThrottle = false;
 
 		if (Env.gluon == null)
 		{
