@@ -295,10 +295,13 @@ namespace Game
             bool win = summary.winLose == WinLose.Win;
 
             // A daily cooldown that has run out renews the gauntlet before this daily counts.
-            TimeSpan cooldown = GetDailyCooldownEstimated();
-            if (evtChain.isDaily && cooldown != TimeSpan.MinValue && cooldown <= TimeSpan.Zero)
+            if (evtChain.isDaily)
             {
-                RenewDailyGaunlet();
+                TimeSpan cooldown = GetDailyCooldownEstimated();
+                if (cooldown != TimeSpan.MinValue && cooldown <= TimeSpan.Zero)
+                {
+                    RenewDailyGaunlet();
+                }
             }
 
             // The reward is worked out before the win is recorded, so a first win is not paid as a replay.

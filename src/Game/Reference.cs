@@ -37,7 +37,7 @@ namespace Game
 		private void Read(byte[] data, bool isOverride)
 		{
 			XElement root = XDocument.Parse(Encoding.UTF8.GetString(data)).Root;
-			var links = new List<KeyValuePair<Ref, XAttribute>>();
+			var links = new List<Tuple<Ref, FieldInfo, string>>();
 			foreach (XElement element in root.Elements())
 			{
 				string typeName = element.Name.LocalName;
@@ -60,7 +60,7 @@ namespace Game
 					FieldInfo field = Field(record, attribute);
 					if (IsLink(field.FieldType))
 					{
-						links.Add(new KeyValuePair<Ref, XAttribute>(record, attribute));
+						links.Add(Tuple.Create(record, field, attribute.Value));
 					}
 					else
 					{
@@ -79,8 +79,7 @@ namespace Game
 			// Ids are resolved once every record of the file exists, so a record may name a later one.
 			foreach (var link in links)
 			{
-				FieldInfo field = Field(link.Key, link.Value);
-				field.SetValue(link.Key, Resolve(field.FieldType, link.Value.Value));
+				link.Item2.SetValue(link.Item1, Resolve(link.Item2.FieldType, link.Item3));
 			}
 			Link();
 		}
