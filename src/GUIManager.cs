@@ -144,7 +144,7 @@ public class PVPConsumablesScreen
 	/// </summary>
 	public void EquipBikeBoost(VehicleSocketItemRef boost)
 	{
-		if (Env.play.GetExclusions<UI_DeactivateBikeBoostSlots>().Count > 0 || !Env.play.info.GetInventory().Contains(boost))
+		if (Env.play.GetExclusions<UI_DeactivateBikeBoostSlots>().Any() || !Env.play.info.GetInventory().Contains(boost))
 		{
 			Debug.Log("[SCREEN] PVP consumables: the boost can't be equipped now");
 			return;

@@ -89,11 +89,17 @@ namespace Game
 		}
 
 		/// <summary>
-		/// Removes every exclusion of type T; T = Exclusion removes them all.
+		/// Removes every exclusion of type T; T = Exclusion removes them all, and the inactivated and
+		/// emphasized elements with them.
 		/// </summary>
 		public void RemoveExclusions<T>() where T : Exclusion
 		{
 			exclusions.RemoveAll(e => e is T);
+			if (typeof(T) == typeof(Exclusion))
+			{
+				inactive.Clear();
+				emphasized.Clear();
+			}
 		}
 
 		/// <summary>

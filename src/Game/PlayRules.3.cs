@@ -294,16 +294,6 @@ namespace Game
             StaticEventChainRef evtChain = evt.parentEvtChain;
             bool win = summary.winLose == WinLose.Win;
 
-            // A daily cooldown that has run out renews the gauntlet before this daily counts.
-            if (evtChain.isDaily)
-            {
-                TimeSpan cooldown = GetDailyCooldownEstimated();
-                if (cooldown != TimeSpan.MinValue && cooldown <= TimeSpan.Zero)
-                {
-                    RenewDailyGaunlet();
-                }
-            }
-
             // The reward is worked out before the win is recorded, so a first win is not paid as a replay.
             EventReward reward = GetEventReward(evt, summary.winLose);
             AcquireCurrency(CurrencyType.SC, reward.SC, CurrencySource.GAME);

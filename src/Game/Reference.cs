@@ -71,9 +71,9 @@ namespace Game
 						patchedFields.Add(id + "." + attribute.Name.LocalName);
 					}
 				}
-				if (isOverride)
+				for (Type type = record.GetType(); isOverride && type != typeof(Ref); type = type.BaseType)
 				{
-					patchedGroups.Add(typeName);
+					patchedGroups.Add(type.Name);
 				}
 			}
 			// Ids are resolved once every record of the file exists, so a record may name a later one.

@@ -50,11 +50,13 @@ namespace Services
 		}
 
 		/// <summary>
-		/// The exclusions of type T in force in both collections.
+		/// The exclusions of type T in force in both collections. Each is checked again as a loop
+		/// reaches it, so a handler that an earlier one removed does not run.
 		/// </summary>
-		public List<T> GetExclusions<T>() where T : Exclusion
+		public IEnumerable<T> GetExclusions<T>() where T : Exclusion
 		{
-			return pvpExclusions.GetExclusions<T>().Concat(exclusions.GetExclusions<T>()).ToList();
+			return pvpExclusions.GetExclusions<T>().Concat(exclusions.GetExclusions<T>())
+				.Where(e => pvpExclusions.GetExclusions<T>().Contains(e) || exclusions.GetExclusions<T>().Contains(e));
 		}
 
 		public bool IsUIElementUsable(UIElement element)
@@ -75,7 +77,9 @@ namespace Services
 		}
 
 		/// <summary>
-		/// Hands each vehicle or part delivery whose time has come to the rules and removes it.
+		/// Removes each delivery, first-time-buyer offer and daily cooldown whose time has come: a
+		/// delivery is handed to the rules (a part only while its bike is owned), a cooldown renews
+		/// the daily gauntlet.
 		/// </summary>
 		public override void Update()
 		{
@@ -86,17 +90,22 @@ namespace Services
 			}
 			var now = info.DateTimeUtcNow();
 			var durables = info.GetPlayState().durables;
-			var due = durables.Where(d => (d is VehicleDelivery || d is VehiclePartDelivery) && d.durableToBeFinished <= now).ToList();
-			foreach (Durable delivery in due)
+			var due = durables.Where(d => (d is VehicleDelivery || d is VehiclePartDelivery || d is FTBOffer || d is DailyEventCooldown) && d.durableToBeFinished <= now).ToList();
+			foreach (Durable durable in due)
 			{
-				durables.Remove(delivery);
-				if (delivery is VehicleDelivery)
+				durables.Remove(durable);
+				var partDelivery = durable as VehiclePartDelivery;
+				if (durable is VehicleDelivery)
 				{
-					info.HandleVehicleDelivering((VehicleDelivery)delivery);
+					info.HandleVehicleDelivering((VehicleDelivery)durable);
 				}
-				else
+				else if (partDelivery != null && info.GetOwnedVehicleState(partDelivery.Vehicle(reference)) != null)
 				{
-					info.HandleVehiclePartDelivering((VehiclePartDelivery)delivery);
+					info.HandleVehiclePartDelivering(partDelivery);
+				}
+				else if (durable is DailyEventCooldown)
+				{
+					info.RenewDailyGaunlet();
 				}
 			}
 			if (due.Count > 0)

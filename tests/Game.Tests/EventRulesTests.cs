@@ -116,10 +116,11 @@ public class EventRulesTests : PlayTests
 		Assert.InRange(rules.GetDailyCooldownEstimated().TotalHours, 19.9, 20);
 
 		state.durables.OfType<DailyEventCooldown>().Single().durableToBeFinished = DateTime.UtcNow.AddMinutes(-1);
-		Win("t1_daily_m1");
-		Assert.Equal(1, state.dailyRacesCompleted);
+		play.Update();
 		Assert.False(rules.IsEventChainLocked(daily));
 		Assert.Equal(TimeSpan.MinValue, rules.GetDailyCooldownEstimated());
+		Win("t1_daily_m1");
+		Assert.Equal(1, state.dailyRacesCompleted);
 	}
 
 	[Fact]

@@ -23,10 +23,11 @@ public class PvpTutorialTests
 		Assert.False(TestHost.Logged("[SCREEN] PVP consumables"));
 		Press(UIElement.PVP_ButtonGoRandomRace);
 		Press(UIElement.PVP_ButtonGo_NormalRace);
+		Press(UIElement.PVP_ButtonGo_NormalRace);
 		RaceEvents.RaceStarted();
 		RaceEvents.CrossedFinishLine();
 		Assert.Equal(PvpTutorialState.BOOST_MESSAGE, State);
-		Assert.Equal("mb_pvp_tut", Env.play.info.GetInventory()[0].id);
+		Assert.Equal("mb_pvp_tut", Assert.Single(Env.play.info.GetInventory()).id);
 		Press(UIElement.POST_RACE_NEXT);
 		Ok();
 		foreach (string step in new[] { "_01_", "_02_", "_03_", "_04_", "_05_", "_06_POSTRACE_NEXT" })
@@ -60,6 +61,7 @@ public class PvpTutorialTests
 		RaceEnd(EventProfile.Type.PVP, true);
 		Ok();
 		Assert.True(Env.play.info.IsPvpTutorialComplete());
+		Assert.True(Env.play.IsUIElementUsable(UIElement.PVP_CONSUMABLESSCR_BACK_BTN));
 		foreach (string step in new[] { "_07_", "_09_", "_10_", "_11_", "_12_", "_13_", "_14_", "_15_PVP_TUTORIAL_COMPLETED" })
 			Assert.True(TestHost.Logged("PROG__PVP_TUTORIAL_STEP_COMPLETED step=" + step), step);
 	}

@@ -108,6 +108,21 @@ public class ShopRulesTests : PlayTests
 		Assert.Equal(PatchState.Patched, rules.GetSaleStateForGroup(PatchGroup.VehicleRef));
 		Assert.Equal(PatchState.Patched, rules.GetSaleStateForItem(R<VehicleRef>("bike_t1b")));
 		Assert.Equal(PatchState.Unpatched, rules.GetSaleStateForItem(offered));
+
+		Assert.Equal(PatchState.Unpatched, rules.GetSaleStateForGroup(PatchGroup.VehiclePartRef));
+		play.AssignReferenceOverride(System.Text.Encoding.UTF8.GetBytes("<reference><VehicleEngineRef id=\"eng_2\" isOnSale=\"true\"/></reference>"));
+		Assert.Equal(PatchState.Patched, rules.GetSaleStateForGroup(PatchGroup.VehiclePartRef));
+	}
+
+	[Fact]
+	public void TheFirstTimeBuyerOfferEndsWhenItsTimeComes()
+	{
+		rules.GetFTBOffer().durableToBeFinished = DateTime.UtcNow.AddSeconds(-1);
+		play.Update();
+		play.StartPlay();
+		Assert.Null(rules.GetFTBOffer());
+		rules.PurchaseIAP(R<IAPRef>("iap_hc_small"));
+		Assert.Null(rules.GetOwnedVehicleState(R<VehicleRef>("bike_t1b")));
 	}
 
 	[Fact]
@@ -194,6 +209,19 @@ public class ShopRulesTests : PlayTests
 		rules.EquipVehiclePart(bike, intake2);
 		Assert.Equal(2f, state.achievements["UpgradeBikeFull"]);
 		Assert.False(rules.PurchaseVehiclePartValidation(bike, R<VehiclePartRef>("wheels_2"), Purchase.InstantByHC).result);
+	}
+
+	[Fact]
+	public void APartDueForABikeNoLongerOwnedIsDropped()
+	{
+		var starter = rules.GetSelectedVehicle();
+		rules.PurchaseVehiclePart(starter, R<VehiclePartRef>("eng_2"), Purchase.DurableBySC);
+		rules.PurchaseVehicle(R<VehicleRef>("bike_t1a"), Purchase.DurableBySC);
+		Assert.Null(rules.GetOwnedVehicleState(starter.vehicle));
+		state.durables.OfType<VehiclePartDelivery>().Single().durableToBeFinished = DateTime.UtcNow.AddSeconds(-1);
+		play.Update();
+		Assert.Empty(state.durables.OfType<VehiclePartDelivery>());
+		Assert.Empty(state.pendingNotifications);
 	}
 
 	[Fact]
