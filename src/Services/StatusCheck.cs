@@ -5,12 +5,14 @@ namespace Services
 {
 	/// <summary>
 	/// Fetches the environment and maintenance configs through DCPGetEnvironment, applies the
-	/// environment, and fails while the server is under maintenance or overloaded.
+	/// environment, and fails while the server is under maintenance or overloaded, or when no
+	/// answer comes within the operation's timeout (a late answer is then ignored).
 	/// </summary>
 	public class StatusCheck : Operation
 	{
 		private OperationError error;
 		private GameAction getEnvironment;
+		private GameAction timeout;
 
 		public override void Start()
 		{
@@ -29,6 +31,10 @@ namespace Services
 					FinishWithError(OperationFailCode.DCPFailed);
 				},
 				this.operationStatusLabel);
+			timeout = new ActionSequence(
+				new ActionDelaySec(Env.netflow.GetOperationTimeout(OperationCode.StatusCheck)),
+				new ActionCall(() => FinishWithError(OperationFailCode.OperationTimeout)));
+			timeout.Start();
 			getEnvironment.Start();
 		}
 
@@ -38,17 +44,20 @@ namespace Services
 			Start();
 		}
 
-		public override void Terminate()
+		protected override void Release()
 		{
-			base.Terminate();
+			base.Release();
 			if (getEnvironment != null)
 			{
+				timeout.Terminate();
 				getEnvironment.Terminate();
 			}
 		}
 
 		private void Handle_Environment(DCPGetEnvironment.Result result)
 		{
+			if (actionState != ActionState.Started)
+				return;
 			var environment = result.environmentState;
 			var maintenance = result.maintenanceState;
 
@@ -75,8 +84,6 @@ namespace Services
 			}
 
 			LeaveModalMode();
-			if (actionState == ActionState.Terminated)
-				return;
 			this.status.Reset(Status.EXECUTING);
 			this.status.Set(Status.SUCCEEDED);
 			Env.netflow.HandleOperationSucceed(this);
@@ -87,7 +94,7 @@ namespace Services
 		private void FinishWithError(OperationFailCode failCode)
 		{
 			LeaveModalMode();
-			if (actionState == ActionState.Terminated)
+			if (actionState != ActionState.Started)
 				return;
 			error.failCode = failCode;
 			this.status.Reset(Status.EXECUTING);

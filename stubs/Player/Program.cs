@@ -31,9 +31,17 @@ public static class Program
 			string line;
 			while (input.TryDequeue(out line))
 			{
-				if (line.Length > 0)
+				try
 				{
-					Handle(line);
+					if (line.Length > 0)
+					{
+						Handle(line);
+					}
+				}
+				catch (Exception e)
+				{
+					// As in Unity, an exception in a script's callback is logged and the player goes on.
+					Debug.LogError(e.GetType().FullName + ": " + e.Message + "\n" + e.StackTrace);
 				}
 			}
 			PlayerLoop.RunFrame();

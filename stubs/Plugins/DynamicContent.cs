@@ -480,23 +480,22 @@ namespace Zenmetor.DynamicContentPipeline
 			{
 				return FetchHttpAsync(url, optional, cancel);
 			}
-			string path = url;
 			try
 			{
-				path = LocalPathOf(url);
+				string path = LocalPathOf(url);
 				if (!File.Exists(path))
 				{
 					if (optional)
 					{
 						return Task.FromResult<byte[]>(null);
 					}
-					return Task.FromException<byte[]>(new FileNotFoundException(path + " (file not found)", path));
+					return Task.FromException<byte[]>(new FileNotFoundException(url + " (file not found)", path));
 				}
 				return Task.FromResult(File.ReadAllBytes(path));
 			}
 			catch (Exception e)
 			{
-				return Task.FromException<byte[]>(new IOException(path + " (" + e.Message + ")", e));
+				return Task.FromException<byte[]>(new IOException(url + " (" + e.Message + ")", e));
 			}
 		}
 

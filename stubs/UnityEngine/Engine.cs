@@ -120,6 +120,7 @@ namespace UnityEngine
 
 		public static void Quit()
 		{
+			PlayerPrefs.Save();
 			isQuitting = true;
 			Console.Out.WriteLine("APPLICATION QUIT");
 		}

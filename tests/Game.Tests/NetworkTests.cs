@@ -213,6 +213,35 @@ public class NetworkTests
 	}
 
 	[Fact]
+	public void AFailedFetchNamesItsFileBehindTheMaskedBaseUrl()
+	{
+		TestHost.Start();
+		Env.flags = new FlagsWrapper<EnvFlags>(EnvFlags.UsePackedReference);
+		Run(new DCPUpdate());
+		Assert.True(TestHost.Logged("Message: DCP: could not fetch baseUrl///reference.lzh (file not found)"));
+		Assert.Contains("FailCode: ServerMaintenance", new OperationError { failCode = OperationFailCode.ServerMaintenance }.GetPrintout());
+	}
+
+	[Fact]
+	public void AStatusCheckWithNoAnswerTimesOutAndRetries()
+	{
+		Boot();
+		var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+		silent.Start();
+		Env.ids.baseUrl = "http://" + silent.LocalEndpoint;
+		Env.netflow.SetOperationTimeout(OperationCode.StatusCheck, 1);
+		var check = new StatusCheck();
+		var box = Run(check);
+		silent.Stop();
+		Assert.Equal("Retry", Buttons(box));
+		Assert.StartsWith("Unable to connect", box.text);
+		Env.ids.baseUrl = server;
+		box.Press("Retry");
+		Assert.True(TestHost.RunUntil(() => !Env.netflow.HasOngoingOperation()));
+		Assert.True(check.status.Has(Operation.Status.SUCCEEDED));
+	}
+
+	[Fact]
 	public void StatusCheckAppliesTheEnvironmentAndStopsForMaintenance()
 	{
 		Boot();
