@@ -900,9 +900,9 @@ namespace Game
             {
                 return true;
             }
-            // Non-daily chains require the selected vehicle's tier to match the chain tier.
+            // Non-daily chains require the vehicle's tier to match the chain tier.
             // Dailies accept any tier.
-            return (GetSelectedVehicle().vehicle.tier == evtChain.tier);
+            return (vehicle.vehicle.tier == evtChain.tier);
         }
 
         public EventReward GetEventReward(StaticEventRef evt, WinLose result)

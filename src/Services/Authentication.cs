@@ -53,6 +53,7 @@ namespace Services
 		
 		public override void Start()
 		{
+			base.Start();
 			LoggerSingleton<Logger>.Info("SR GLUON: STARTING AUTHENTICATION FLOW.");
 			Attempt();
 		}
@@ -94,16 +95,17 @@ namespace Services
 				)
 			});
 			
+			this.opp = act;
 			act.Start();
 		}
 
 		public override void Terminate()
 		{
-			base.Terminate();
 			if (ActionState.Started == this.actionState)
 			{
 				this.opp.Terminate();
 			}
+			base.Terminate();
 		}
 
 		protected override void Release ()

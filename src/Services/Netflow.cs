@@ -194,9 +194,9 @@ namespace Services
 		}
 		
 		/// <summary>
-		/// Clears the defer flag and replays a stored failure. The stored fields are not cleared
-		/// here. Replaying them shows the dialog again only while that operation is still the
-		/// ongoing one, because HandleOperationException ignores any other operation.
+		/// Clears the defer flag and replays a stored failure once. The dialog is shown only while
+		/// that operation is still the ongoing one, because HandleOperationException ignores any
+		/// other operation.
 		/// </summary>
 		public void EnableExceptionsHandling()
 		{
@@ -205,6 +205,8 @@ namespace Services
 			if(this.pausedExceptionOpp != null)
 			{
 				HandleOperationException(this.pausedExceptionOpp, this.pausedExceptionErr);
+				this.pausedExceptionErr = null;
+				this.pausedExceptionOpp = null;
 			}
 		}
 		
@@ -261,14 +263,14 @@ namespace Services
 		}
 		
 		/// <summary>
-		/// A mismatch is only logged. The ongoing slot is still cleared and the next queued
-		/// operation started, so a late success from a stale operation also advances the queue.
+		/// A success from an operation that is not the ongoing one is only logged.
 		/// </summary>
 		public void HandleOperationSucceed(Operation opp)
 		{
 			if(opp != this.ongoingOperation)
 			{
 				LoggerSingleton<GlobalLogger>.Error("ATTEMPTING TO FINISH WITH SUCCESS OPERATION WHICH IS NOT ONGOING: " + opp.GetPrintout());
+				return;
 			}
 			{
 				LoggerSingleton<GlobalLogger>.Info("NETWORK OPERATION SUCCESS: " + opp.GetPrintout());

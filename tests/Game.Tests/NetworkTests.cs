@@ -60,6 +60,7 @@ public class NetworkTests
 		Env.netflow.ExecuteOperation(b);
 		Env.netflow.ExecuteOperation(c);
 		Assert.Equal("Queue: TestOperation | TestOperation | Ongoing: TestOperation", Env.netflow.GetDebugInfo());
+		new TestOperation().Succeed();
 		a.Fail(OperationFailCode.ServerResponsedFail);
 		Assert.Equal(0, b.starts);
 		Assert.Equal("Retry", Buttons(UIMessages.Top));
@@ -105,6 +106,9 @@ public class NetworkTests
 		Env.netflow.EnableExceptionsHandling();
 		Assert.Equal("Retry", Buttons(UIMessages.Top));
 		Assert.Contains("Error code: 40200", UIMessages.Top.text);
+		UIMessages.Top.Press("Retry");
+		Env.netflow.EnableExceptionsHandling();
+		Assert.Equal("Please wait", UIMessages.Top.caption);
 
 		Env.netflow.Restart();
 		var late = new TestOperation();
@@ -249,6 +253,12 @@ public class NetworkTests
 		Assert.Null(Run(new StatusCheck()));
 		Assert.True(Env.pvpLockedByThrottle);
 
+		Put("Version.config", "{\"recommendedVersion\":\"2.0.0\"}");
+		Assert.Equal("Version Update", Run(new StatusCheck()).caption);
+		Assert.True(TestHost.Logged("oppCode=StatusCheck failCode=DCPClientDeprecated"));
+		File.Delete(Path.Combine(server, "Version.config"));
+		Env.netflow.Restart();
+
 		Put("Maintenance.config", "{\"status\":\"ON\",\"message\":\"Back at noon\"}");
 		var box = Run(new StatusCheck());
 		Assert.Equal("Server Maintenance", box.caption);
@@ -277,6 +287,9 @@ public class NetworkTests
 		Application.internetReachability = NetworkReachability.NotReachable;
 		Assert.True(TestHost.RunUntil(() => TestHost.Logged("SR GLUON: STARTING RE-CONNECTION FLOW.")));
 		DateTime started = DateTime.UtcNow;
+		var stopped = new Authentication(null, () => failures++, null);
+		stopped.Start();
+		stopped.Terminate();
 		new Authentication(null, () => failures++, null).Start();
 		Assert.True(TestHost.RunUntil(() => failures > 0));
 		Assert.InRange((DateTime.UtcNow - started).TotalSeconds, 3.9, 5);
@@ -285,6 +298,7 @@ public class NetworkTests
 
 		Assert.True(TestHost.RunUntil(() => Env.play.info == null, 15));
 		Assert.True(TestHost.Logged("RETRYING AUTHENTICATION ATTEMPT (Attempt#3)"));
+		Assert.Equal(1, failures);
 		Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
 	}
 }
