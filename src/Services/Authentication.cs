@@ -18,7 +18,6 @@ namespace Services
 	/// </summary>
 	internal class Authentication : GameAction
 	{
-		#region best_tails tasks
 		public class Logger : LoggerSingleton<Logger>
 		{
 			public Logger()
@@ -26,7 +25,6 @@ namespace Services
 				SetLoggerName("GlobalLogger.Authentication");
 			}
 		}
-		#endregion
 
 		/// <summary>
 		/// With 2 attempts and a 2 s wait, a full failure reports after two timeouts plus 4 s.
@@ -120,7 +118,6 @@ namespace Services
 	/// </summary>
 	internal class AuthenticationAttempt : GameAction
 	{
-		#region best_tails tasks
 		public class Logger : LoggerSingleton<Logger>
 		{
 			public Logger()
@@ -128,7 +125,6 @@ namespace Services
 				SetLoggerName("GlobalLogger.AuthenticationAttempt");
 			}
 		}
-		#endregion
 
 		private Action onAuthenticaionAttemptSuccess;
 		private Action onAuthenticaionAttemptFailed;

@@ -182,10 +182,8 @@ namespace Services
 		{
 			LoggerSingleton<GlobalLogger>.Info("DLC: CLIENT VERSION IS OBSOLETE. FORCED UPDATE REQUIRED.");
 
-            #region REWORK
             // Restores the sleep timeout, since this run had set NeverSleep.
             Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
-            #endregion
 
 			resolver.StopPipeline();
 
@@ -196,9 +194,7 @@ namespace Services
 		{
 			LoggerSingleton<GlobalLogger>.Info("DLC: CLIENT VERSION IS DEPRECATED");
 
-            #region REWORK
             Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
-            #endregion
 
 			resolver.StopPipeline();
 
@@ -207,9 +203,7 @@ namespace Services
 
 		private void Handle_DLCFail(Exception error)
 		{
-            #region REWORK
             Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
-            #endregion
 
 			LoggerSingleton<GlobalLogger>.Info("DLC: UPDATE FAILED: " + error.Message);
 

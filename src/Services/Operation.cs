@@ -10,7 +10,6 @@ namespace Services
 	/// </summary>
 	public class Operation : GameAction
 	{
-		#region best_tails tasks
 		[Flags]
 		public enum Status { EXECUTING = 1, SUCCEEDED = 2, SOLVING_PROBLEM = 4, FAILED = 8 }
 		public FlagsWrapper<Operation.Status> status = new FlagsWrapper<Operation.Status>();
@@ -18,7 +17,6 @@ namespace Services
 		public Action OnSucceed = null;
 
 		private DateTime timeStarted = new DateTime();
-		#endregion
 
 		public virtual void Retry()
 		{

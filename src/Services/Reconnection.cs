@@ -15,7 +15,6 @@ namespace Services
 	/// </summary>
 	internal class Reconnection : GameAction
 	{
-		#region best_tails tasks
 		public class Logger : LoggerSingleton<Logger>
 		{
 			public Logger()
@@ -23,7 +22,6 @@ namespace Services
 				SetLoggerName("GlobalLogger.Disconnection");
 			}
 		}
-		#endregion
 
 		/// <summary>
 		/// A full failure reports after three timeouts plus 9 s, since the delay also precedes the
