@@ -194,8 +194,7 @@ public class PvpTutorial : MonoBehaviour
 				UnEmphasizeUIElement (Game.UIElement.PVP_ButtonMechanic);
 
 				RemoveExclusions<Game.UI_DeactivateAllItems>();
-				// The cast assumes GUIManager gives back a PVPConsumablesScreen here.
-				PVPConsumablesScreen screen = (PVPConsumablesScreen)GUIManager.Instance.PVPConsumablesScreen;
+				PVPConsumablesScreen screen = GUIManager.Instance.PVPConsumablesScreen;
 				screen.SwitchPanels (PVPConsumablesScreen.States.Inventory, true);
 				PVPConsumablesScreen.ShowInventoryTab(PVPConsumablesInventoryPlate.InventoryTab.Bikes);
 				AddExclusion(new Game.UI_OverrideSelectedBikeBoost());

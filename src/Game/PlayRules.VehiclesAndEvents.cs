@@ -261,8 +261,7 @@ namespace Game
             if (isOwned) {
                 return PurchaseState.Purchased;
             }
-            if (GetOngoingDurables<VehiclePartDelivery>().Exists(delegate (VehiclePartDelivery i) {
-                var vehiclePartDelivery = i as VehiclePartDelivery;
+            if (GetOngoingDurables<VehiclePartDelivery>().Exists(delegate (VehiclePartDelivery vehiclePartDelivery) {
                 return vehiclePartDelivery != null && vehiclePartDelivery.vehicle == vehicle.vehicle.id && vehiclePartDelivery.vehiclePart == vehiclePart.id;
             }
             )) {
@@ -735,8 +734,7 @@ namespace Game
         private float GetTopSpeed(VehicleState vehicle)
         {
             var vehicleParams = GetVehicleParams (vehicle, StatsContext.PvE);
-            var result = vehicleParams.maxRpm * 0.12f * Mathf.PI * vehicleParams.wheelRadius / vehicleParams.mg;
-            return result;
+            return vehicleParams.maxRpm * 0.12f * Mathf.PI * vehicleParams.wheelRadius / vehicleParams.mg;
         }
 
         private float GetAcceleration(VehicleState vehicle)
@@ -780,8 +778,7 @@ namespace Game
         private float GetDeceleration(VehicleState vehicle)
         {
             var vehicleParams = GetVehicleParams(vehicle, StatsContext.PvE);
-            var deceleration = (1f + vehicleParams.decelerationBoost) * vehicleParams.breakForce / vehicleParams.mass;
-            return deceleration;
+            return (1f + vehicleParams.decelerationBoost) * vehicleParams.breakForce / vehicleParams.mass;
         }
 
 
@@ -790,8 +787,7 @@ namespace Game
             // Top speeds are rounded before subtracting, so 120.4 and 119.6 give 120 − 120 = 0.
             var plTopSpeed = Mathf.RoundToInt(GetTopSpeed(plVState));
             var oppTopSpeed = Mathf.RoundToInt(GetTopSpeed(oppVState));
-            int val = plTopSpeed - oppTopSpeed;
-            return val;
+            return plTopSpeed - oppTopSpeed;
         }
 
         private float GetStartAdvantage(VehicleState plVState, VehicleState oppVState)
@@ -804,8 +800,7 @@ namespace Game
             var oppAcceleration = GetAcceleration(oppVState, false);
             var plEventTime = refSpeed / plAcceleration;
             var oppEventTime = refSpeed / oppAcceleration;
-            var val = oppEventTime / plEventTime;
-            return val;
+            return oppEventTime / plEventTime;
         }
 
 
@@ -821,8 +816,7 @@ namespace Game
             var oppBrakeTime = refSpeed / GetDeceleration(oppVState);
             // Braking time from the same reference speed is added to each side before the ratio is
             // taken.
-            var val = (oppEventTime + oppBrakeTime) / (plEventTime + plBrakeTime);
-            return val;
+            return (oppEventTime + oppBrakeTime) / (plEventTime + plBrakeTime);
         }
 
 
@@ -859,9 +853,8 @@ namespace Game
 
             // A bike at baseBikeRating gets only stepupMinHeight before the final division. Lower
             // ratings subtract from it.
-            var height = ((Mathf.FloorToInt(stats.Rating) - gameCfg.baseBikeRating) * startBoost * jumpBoost *
+            return ((Mathf.FloorToInt(stats.Rating) - gameCfg.baseBikeRating) * startBoost * jumpBoost *
                 gameCfg.stepupHeightPerRating + gameCfg.stepupMinHeight) / 0.3048f;
-            return height;
         }
 
         public StaticEventRef GetCurrentEventInChain(StaticEventChainRef evtChain)

@@ -224,7 +224,7 @@ namespace Game
                 {
                     // The check uses reference identity, so a vehicle counts as owned only when
                     // its state holds the same VehicleRef instance.
-                    if (!playState.vehiclesOwned.Exists(v => (object)v.vehicle == (object)item))
+                    if (!playState.vehiclesOwned.Exists(v => v.vehicle == item))
                     {
                         InstallVehicle(item as VehicleRef);
                     }

@@ -69,12 +69,12 @@ namespace Services
                 result.ABTestingVairiantId = "Offline";
                 // Offline variant map holds the same keys the online path reads, including
                 // "reference".
-                result.ABTestingResolve = new Dictionary<string, string>(new Dictionary<string, string>
+                result.ABTestingResolve = new Dictionary<string, string>
                 {
                     {"VariantId", "Offline"},
                     {"reference", "reference.xml(embeded)"},
                     {"reference_override", "reference_override.xml(embeded)"}
-                });
+                };
 
                 LangUtils.InvokeEvent(this.onDCPSuccess, result);
                 
@@ -117,7 +117,7 @@ namespace Services
 
             #region LOW BACKLIGHT OVERRIDE
             // Keeps the screen awake during the download.
-            Screen.sleepTimeout = (int)SleepTimeout.NeverSleep;
+            Screen.sleepTimeout = SleepTimeout.NeverSleep;
             #endregion
 
                 Zenmetor.DynamicContentPipeline.DynamicContent.StartContentUpdate();

@@ -155,7 +155,7 @@ namespace Services
             DynamicContent.ProgressMeterSplitting[DynamicContent.UpdateScope.CustomDynamicContent] = DynamicContent.ProgressMeterSplitting[DynamicContent.UpdateScope.AssetBundles];
 
             #region LOW BACKLIGHT OVERRIDE
-            Screen.sleepTimeout = (int)SleepTimeout.NeverSleep;
+            Screen.sleepTimeout = SleepTimeout.NeverSleep;
             #endregion
 
 			DynamicContent.StartContentUpdate();
@@ -183,7 +183,7 @@ namespace Services
 			LoggerSingleton<GlobalLogger>.Info("DLC: CLIENT VERSION IS OBSOLETE. FORCED UPDATE REQUIRED.");
 
             // Restores the sleep timeout, since this run had set NeverSleep.
-            Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
+            Screen.sleepTimeout = SleepTimeout.SystemSetting;
 
 			resolver.StopPipeline();
 
@@ -194,7 +194,7 @@ namespace Services
 		{
 			LoggerSingleton<GlobalLogger>.Info("DLC: CLIENT VERSION IS DEPRECATED");
 
-            Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
+            Screen.sleepTimeout = SleepTimeout.SystemSetting;
 
 			resolver.StopPipeline();
 
@@ -203,7 +203,7 @@ namespace Services
 
 		private void Handle_DLCFail(Exception error)
 		{
-            Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
+            Screen.sleepTimeout = SleepTimeout.SystemSetting;
 
 			LoggerSingleton<GlobalLogger>.Info("DLC: UPDATE FAILED: " + error.Message);
 
@@ -214,7 +214,7 @@ namespace Services
 		{
             #region LOW BACKLIGHT OVERRIDE
             // Sleep timeout is restored before the decode so it also applies if decoding fails.
-            Screen.sleepTimeout = (int)SleepTimeout.SystemSetting;
+            Screen.sleepTimeout = SleepTimeout.SystemSetting;
             #endregion
 
 			Result result = new Result();

@@ -28,8 +28,7 @@ namespace Services
 		
 		public override string GetPrintout()
 		{
-			string printout = base.GetPrintout();
-			return printout;
+			return base.GetPrintout();
 		}
 
 		public override void Start()

@@ -374,14 +374,13 @@ namespace Services
 					
 					bool closeAllDialogsOnButton = true;
 
-                    Services.Netflow.ErrorBox newErrorBox = errorBox;
 					switch (error.failCode)
 					{
 						case OperationFailCode.OperationTimeout:
 						{
 							errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								, "Unable to connect to server. Check your internet connection and try again.");
-							newErrorBox = ErrorBox.Retry;
+							errorBox = ErrorBox.Retry;
 							break;
 						}
 						
@@ -390,7 +389,7 @@ namespace Services
 						{
 							errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								, "Unable to connect to server. Check your internet connection and try again.");
-							newErrorBox = ErrorBox.Retry;
+							errorBox = ErrorBox.Retry;
 							break;
 						}
 						
@@ -404,13 +403,13 @@ namespace Services
 							{
 								errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 									, "Network error has occurred. Check your internet connection and try again.");
-								newErrorBox = ErrorBox.Retry;
+								errorBox = ErrorBox.Retry;
 							}
 							else
 							{
 								errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								                                                            , "Failed to synchronize with server. The game will now restart.");
-								newErrorBox = ErrorBox.Restart;
+								errorBox = ErrorBox.Restart;
 							}
 							
 							break;
@@ -420,7 +419,7 @@ namespace Services
 						{		
 							errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								, "Network error has occurred. Check your internet connection and try again.");
-							newErrorBox = ErrorBox.RetryOrClose;
+							errorBox = ErrorBox.RetryOrClose;
 							break;
 						}
 						
@@ -428,7 +427,7 @@ namespace Services
 						{
 							errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								, "Unable to complete transaction. Please try again.");
-							newErrorBox = ErrorBox.Close;
+							errorBox = ErrorBox.Close;
 							break;
 						}
 						
@@ -440,7 +439,7 @@ namespace Services
 							{		
 								errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 									, "Unable to complete transaction. Please try again.");
-								newErrorBox = ErrorBox.RetryOrClose;
+								errorBox = ErrorBox.RetryOrClose;
 
 								// For a retryable reject, hideCloseButton is set but the box stays
 								// RetryOrClose, so the dialog still has both buttons.
@@ -453,7 +452,7 @@ namespace Services
 							{
 								errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								                                                            , "Unable to complete transaction. Please try again.");
-								newErrorBox = ErrorBox.Close;
+								errorBox = ErrorBox.Close;
 							}
 							break;
 						}
@@ -463,7 +462,7 @@ namespace Services
 						{
 							errorMessage = Zenmetor.Localization.Strings.GetParticularString("Dialog message for network error"
 								, "Network error has occurred. Check your internet connection and try again.");
-							newErrorBox = ErrorBox.Restart;
+							errorBox = ErrorBox.Restart;
 
 							// A status check sent by FlushOperationsQueue leaves the error code
 							// off the message.
@@ -486,7 +485,7 @@ namespace Services
 							closeAllDialogsOnButton = false;
                             hasMemoButton = false;
                             showErrorCode = false;
-							newErrorBox = ErrorBox.Update;
+							errorBox = ErrorBox.Update;
 							break;
 						}
 
@@ -499,7 +498,7 @@ namespace Services
 							closeAllDialogsOnButton = false;
 							hasMemoButton = false;
 							showErrorCode = false;
-							newErrorBox = ErrorBox.Restart;
+							errorBox = ErrorBox.Restart;
 							break;
 						}
 							
@@ -511,7 +510,7 @@ namespace Services
 							errorMessage 	= error.message;
 							hasMemoButton = false;
 							showErrorCode = false;
-							newErrorBox 	= ErrorBox.Restart;
+							errorBox 	= ErrorBox.Restart;
 							break;
 						}
 
@@ -522,7 +521,7 @@ namespace Services
 							errorMessage 	= error.message;
 							hasMemoButton = false;
 							showErrorCode = false;
-							newErrorBox 	= ErrorBox.Restart;
+							errorBox 	= ErrorBox.Restart;
 							break;
 						}
 							
@@ -549,7 +548,7 @@ namespace Services
 					}
 					
 					this.errorMessageBox = null;
-					switch (newErrorBox)
+					switch (errorBox)
                     {
                         case ErrorBox.Retry:
                             this.errorMessageBox = UIMessages.CreateErrorWithDetailsMessage(

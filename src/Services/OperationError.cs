@@ -65,13 +65,13 @@ namespace Services
 
 			// Source is left out of purchase errors.
 			if (oppCode != OperationCode.IAPPurchase && false == string.IsNullOrEmpty(source))
-				result += "[00FF00]Source: [FFFFFF]" + source.ToString() + "\n";
+				result += "[00FF00]Source: [FFFFFF]" + source + "\n";
 
 			if (false == string.IsNullOrEmpty(message))
-				result += "[00FF00]Message: [FFFFFF]" + message.ToString() + "\n";
+				result += "[00FF00]Message: [FFFFFF]" + message + "\n";
 
 			if (false == string.IsNullOrEmpty(printout))
-				result += "\n[FF0000]ATTACHED PRINTOUT[FFFFFF]\n" + printout.ToString() + "\n";
+				result += "\n[FF0000]ATTACHED PRINTOUT[FFFFFF]\n" + printout + "\n";
 
 			// Masks the backend base URL so it does not appear in shown text.
 			result = result.Replace (Env.ids.baseUrl, "baseUrl//");
