@@ -480,11 +480,11 @@ namespace Game
 
         public void SavePvpTutorialState(PvpTutorialState newState)
         {
-            const string teardropMBoxCode = "mb_pvp_tut";
+            const string specialMBoxCode = "mb_pvp_tut";
 
             if (newState == PvpTutorialState.GRANT_SPECIAL_BOOST)
             {
-                var mboxRef = reference.Get<MysteryBoxRef>(teardropMBoxCode);
+                var mboxRef = reference.Get<MysteryBoxRef>(specialMBoxCode);
                 if (mboxRef != null)
                 {
                     // GRANT_SPECIAL_BOOST always adds the box, even if one is already held.
@@ -498,7 +498,7 @@ namespace Game
             }
             else if (newState == PvpTutorialState.BOOST_MESSAGE)
             {
-                var mboxRef = reference.Get<MysteryBoxRef>(teardropMBoxCode);
+                var mboxRef = reference.Get<MysteryBoxRef>(specialMBoxCode);
                 if (!IsItemInInventory(mboxRef))
                 {
                     PutItemToInventory(mboxRef);
@@ -967,15 +967,15 @@ namespace Game
             int numBikesBoughtInTier = playState.vehiclesOwned.Count(v => v.vehicle.tier == vehicle.tier);
             ReportAchievementWithParam(AchievementType.PurchaseAllBikesInTier, vehicle.tier.ToString(), numBikesBoughtInTier);
 
-            int biggestNumOfBikesBought = 0;
+            int tiersWithBikeOwned = 0;
             // Counts how many of tiers 1 to 5 hold at least one owned bike.
             for (int tier = 1; tier <= 5; tier++)
             {
                 VehicleState v = playState.vehiclesOwned.Find(v1 => v1.vehicle.tier == tier);
                 if (v != null)
-                    ++biggestNumOfBikesBought;
+                    ++tiersWithBikeOwned;
             }
-            ReportAchievement(AchievementType.PurchaseEachTierBike, biggestNumOfBikesBought);
+            ReportAchievement(AchievementType.PurchaseEachTierBike, tiersWithBikeOwned);
         }
 
         public void InstallVehicle(VehicleRef vehicle)
